@@ -244,6 +244,7 @@ namespace IDEA.Comm.IP5
 
             for (int i = 0; i < SEND_RECEIVE_MAX_RETRIES; i++)
             {
+                CS = 0;
                 try
                 {
                     try

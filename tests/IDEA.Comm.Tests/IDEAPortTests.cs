@@ -85,6 +85,18 @@ namespace IDEA.Comm.Tests
             Assert.Contains("Invalid Checksum", ex.Message);
         }
 
+        [Fact]
+        public void SendReceive_RecoversDamagedAnswerByAskingBoardToSendItAgain()
+        {
+            this.PlayBoard(
+                new byte[] { 0x04, 0x02, 0x3E, 0x30, 0x31, 0x32, 0x3A, 0x03, 0xF3 },
+                new byte[] { 0x02, 0x3E, 0x30, 0x31, 0x32, 0x3A, 0x03, 0xF2 });
+
+            IDEAPortOptions options = new() { MaxRetries = 1, Timeout = 300, RetransmitBoardMssg = true };
+            Assert.Equal(3, this.port.SendReceive(Payload, Payload.Length, out byte[]? rx, options));
+            Assert.Equal(Payload, rx![..3]);
+        }
+
         /// <summary>
         /// Opens the IDEAPort on /dev/ttyUSB2 (once) and answers each frame that arrives on the other end with the next of answers.
         /// </summary>
