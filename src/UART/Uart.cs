@@ -519,9 +519,9 @@ namespace IDEA.Comm.Uart
                 return -1;
             }
 
-            this._port.Write(txBuf, txOffset, txBuf.Length);
+            this._port.Write(txBuf, txOffset, txBuf.Length - txOffset);
             rxBuf = new byte[this._port.ReadBufferSize];
-            return this._port.Read(rxBuf, rxOffset, this._port.ReadBufferSize); // Returns data received.
+            return this._port.Read(rxBuf, rxOffset, this._port.ReadBufferSize - rxOffset); // Returns data received.
         }
 
         /// <summary>
@@ -540,8 +540,8 @@ namespace IDEA.Comm.Uart
                 return -1;
             }
 
-            this._port.Write(txBuf, txOffset, txBuf.Length);
-            rxBuf = new byte[bytesToRead];
+            this._port.Write(txBuf, txOffset, txBuf.Length - txOffset);
+            rxBuf = new byte[rxOffset + bytesToRead];
             return this._port.Read(rxBuf, rxOffset, bytesToRead);
         }
 

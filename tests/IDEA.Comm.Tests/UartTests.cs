@@ -31,6 +31,22 @@ namespace IDEA.Comm.Tests
         }
 
         [Fact]
+        public void SendReceiveByteArray_SendsFromOffsetAndReadsAtOffset()
+        {
+            Uart uart = new(Loopback, 115200);
+            byte[] tx = { 0x09, 0x01, 0x02, 0x03 };
+
+            Assert.Equal(3, uart.SendReceiveByteArray(tx, 1, out byte[] rx, 2));
+            Assert.Equal(new byte[] { 0x01, 0x02, 0x03 }, rx[2..5]);
+
+            byte[] rb = new byte[0];
+            Assert.Equal(3, uart.SendReceiveByteArray(tx, 1, ref rb, 1, 3));
+            Assert.Equal(new byte[] { 0x00, 0x01, 0x02, 0x03 }, rb);
+
+            uart.Close();
+        }
+
+        [Fact]
         public void PropertiesConstructorThenOpen_CarriesMessageFrame()
         {
             Uart uart = new(Loopback, 115200, "\r\n", new SerialPortProperties());
