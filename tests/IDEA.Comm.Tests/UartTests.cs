@@ -28,6 +28,7 @@ namespace IDEA.Comm.Tests
 
             uart.Close();
             Assert.False(uart.IsOpen);
+            uart.Close();
         }
 
         [Fact]
