@@ -559,7 +559,7 @@ namespace IDEA.Comm.Uart
         /// </summary>
         public void Close()
         {
-            if (this._port is not null && this._port.IsOpen)
+            if (this.IsOpen)
             {
                 this.FlushBuffers();
                 this._port.Close();
