@@ -1,7 +1,6 @@
 namespace IDEA.Comm.IP5
 {
     using System;
-    using System.Data.Common;
     using System.IO.Ports;
     using System.Linq;
 

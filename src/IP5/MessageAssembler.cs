@@ -1,7 +1,6 @@
 namespace IDEA.Comm.IP5
 {
     using System;
-    using System.Linq;
 
     public static class MessageAssembler
     {

@@ -2,7 +2,6 @@ namespace IDEA.Comm.Messaging
 {
     using System.Collections.Generic;
     using System;
-    using System.Runtime.CompilerServices;
     using Serilog;
 
     /// <summary>

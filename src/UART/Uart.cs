@@ -1,7 +1,6 @@
 namespace IDEA.Comm.Uart
 {
     using System;
-    using System.Data.Common;
 
     using System.IO;
     using System.IO.Ports;
