@@ -201,7 +201,7 @@ namespace IDEA.Comm.IP5
         public static uint MakeUint(byte N7, byte N6, byte N5, byte N4, byte N3, byte N2, byte N1, byte N0)
         {
 
-            return (uint)((uint)(N7 << 28) | (uint)(N6 << 24) | (uint)(N5 << 20) | (uint)(N4 << 16) | (uint)N3 << 12 | (uint)N2 << 8 | (uint)N1 << 4 | (uint)N0);
+            return (uint)(N7 << 28) | (uint)(N6 << 24) | (uint)(N5 << 20) | (uint)(N4 << 16) | (uint)N3 << 12 | (uint)N2 << 8 | (uint)N1 << 4 | N0;
         }
 
     }

@@ -82,7 +82,7 @@ namespace IDEA.Comm.Messaging
                 // Add CRC to Message
                 this.CalcCheckSum();
 
-                this._assembledMessage.Add((byte)this._crc);
+                this._assembledMessage.Add(this._crc);
                 this.LastMessageAssembled = this._assembledMessage.ToArray();
 
             }
