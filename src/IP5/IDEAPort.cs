@@ -236,7 +236,7 @@ namespace IDEA.Comm.IP5
 
             this._port!.ReadTimeout = timeout;
             int rxChar;
-            int CS = 0;
+            int CS;
 
             RxMssg = new byte[MaxCount];
             rxCount = 0;
@@ -441,16 +441,14 @@ namespace IDEA.Comm.IP5
 
                         if (!ret)
                         {
-                            string msg = "Could not send data through COM Port (" + this._port.PortName + ").";
-                            err = msg;
+                            err = "Could not send data through COM Port (" + this._port.PortName + ").";
                             continue;
                         }
 
                         ret = this.ReadACK();
                         if (!ret)
                         {
-                            string msg = "Could not read ACK through COM Port (" + this._port.PortName + ").";
-                            err = msg;
+                            err = "Could not read ACK through COM Port (" + this._port.PortName + ").";
                             continue;
                         }
 
@@ -461,8 +459,7 @@ namespace IDEA.Comm.IP5
                             ret = this.ReadData(out RxMssg, out bytes_rx_count, this.Timeout, overriddenRxMaxCount);
                             if (!ret)
                             {
-                                string msg = "Could not read data through COM Port (" + this._port.PortName + ").";
-                                err = msg;
+                                err = "Could not read data through COM Port (" + this._port.PortName + ").";
                                 continue;
 
                             }

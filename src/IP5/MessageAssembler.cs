@@ -93,8 +93,6 @@ namespace IDEA.Comm.IP5
                 return;
             }
 
-            j = 0;
-
             for (i = 0; i < count; i += 2)
             {
                 tempPayload[j] = MakeByte(payload[i], payload[i + 1]);
