@@ -362,13 +362,13 @@ namespace IDEA.Comm.IP5
                 }
                 catch (Exception e)
                 {
-                    if (i >= 4 || !this.RetransmitBoardMssg)
+                    if (i >= SEND_RECEIVE_MAX_RETRIES || !this.RetransmitBoardMssg)
                     {
                         throw new Exception("[ReadData] " + e.Message, e);
                     }
                     else
                     {
-                        Log.Error("[ReadData] ex: {Message}. Retries left: {Count}.", e.Message, 4 - i);
+                        Log.Error("[ReadData] ex: {Message}. Retries left: {Count}.", e.Message, SEND_RECEIVE_MAX_RETRIES - i);
                         this.RetransmitBoardMessage(); // NOTE: This brings more combined problems
                     }
                 }

@@ -81,7 +81,7 @@ namespace IDEA.Comm.Uart
 
         public bool IsDataAvailable => this.GetDataAvailable();
 
-        private readonly int NoReadTimeout = -1;
+        private readonly int NoReadTimeout = SerialPort.InfiniteTimeout;
 
         private bool GetDataAvailable()
         {
