@@ -63,7 +63,7 @@ namespace IDEA.Comm.Uart
         /// 	// Create the serial port with basic settings
         /// 	private readonly SerialPort _myPort = new (
         /// 		// Get the name of the first available serial port
-        /// 		SerialPort.GetPortNames().FirstOrDefault() ?? throw new InvalidOperation("No ports available"),
+        /// 		SerialPort.GetPortNames().FirstOrDefault() ?? throw new InvalidOperationException("No ports available"),
         /// 		9600,
         /// 		Parity.None,
         /// 		8,
